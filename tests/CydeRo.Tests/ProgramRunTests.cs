@@ -61,8 +61,12 @@ public sealed class ProgramRunTests : IDisposable
     public void Dispose()
     {
         foreach (var run in _runs)
+        {
             try { run.Kill(); } catch (InvalidOperationException) { }
+            run.WaitForExit();
+        }
         _server.Dispose();
+        Directory.Delete(_dir, true);
     }
 
     [Fact]
