@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CydeRo.Tests;
 
-// MainForm as Program.Main creates it, on a UI thread of its own, against a server on 127.0.0.1
+// MainForm as Program.Main creates it, on a UI thread, against a server on 127.0.0.1
 // that is also the proxy, so that no request leaves this machine.
 public sealed class MainFormTests : IDisposable
 {
