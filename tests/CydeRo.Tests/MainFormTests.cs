@@ -20,20 +20,24 @@ public sealed class MainFormTests : IDisposable
 
     private static Control StartUi()
     {
-        Control control = null!;
+        Control? control = null;
         using var ready = new ManualResetEventSlim();
         var ui = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            control = new Control();
-            control.CreateControl();
-            ready.Set();
+            try
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                var created = new Control();
+                created.CreateControl();
+                control = created;
+            }
+            finally { ready.Set(); }
             Application.Run();
         }) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         ready.Wait();
-        return control;
+        return control ?? throw new InvalidOperationException("The UI thread could not open the display.");
     }
 
     private void Show(string path, bool showNav = true) => Ui.Invoke(() =>
