@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace CydeRo.WinShell
 {
@@ -47,7 +48,10 @@ namespace CydeRo.WinShell
                     {
                         try
                         {
-                            Process.Start(new ProcessStartInfo(installExe) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(installExe) ?? installDir });
+                            // The installed copy gets this start's switches, each quoted so that it
+                            // arrives unchanged, quotes and trailing backslashes included.
+                            var args = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\""));
+                            Process.Start(new ProcessStartInfo(installExe, args) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(installExe) ?? installDir });
                             // Reached only if the new process started; if the start fails, this
                             // process keeps running from its original location.
                             Environment.Exit(0);
