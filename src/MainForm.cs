@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
 
@@ -93,7 +92,7 @@ internal sealed class MainForm : Form
         // This extra 8 plus the 8 already added to x gives a 16-pixel gap before the action
         // buttons.
         reload.Location = new Point(x + 8, 8);
-        reload.Click += async (_, _) =>
+        reload.Click += (_, _) =>
         {
             try { _web.Reload(); } catch { }
         };
@@ -119,7 +118,7 @@ internal sealed class MainForm : Form
         _nav.Controls.Add(toDesktop);
     }
 
-    private Button MakeNavBtn(string text, string url)
+    private Button MakeNavBtn(string text, string? url)
     {
         var btn = new Button
         {
@@ -136,7 +135,7 @@ internal sealed class MainForm : Form
         // Null url means the caller attaches its own Click behaviour.
         if (url is not null)
         {
-            btn.Click += async (_, _) =>
+            btn.Click += (_, _) =>
             {
                 try
                 {
